@@ -1,0 +1,49 @@
+// Stand-in for the sibling deployment product: its installation reports "not installed" and not
+// enterprise (its licence can't be checked here) unless a test's own call says otherwise; its
+// database logs each call it is given.
+using System;
+using System.Collections.Generic;
+using QuabeNix.Integration;
+
+namespace QuabeNix.ZALVOTOInventory.Integration
+{
+    internal sealed class ZALVOTODeployInstallation
+    {
+        public static ZALVOTODeployInstallation Current { get; private set; } = new ZALVOTODeployInstallation();
+
+        public static void Initialize() => throw new NotImplementedException();
+
+        public bool IsCompatibleMode { get; set; }
+
+        public bool IsEnterpriseMode { get; set; }
+
+        public Version Version { get; set; }
+    }
+
+    internal sealed class ZALVOTODeployDatabase
+    {
+        public static ZALVOTODeployDatabase Current { get; } = new ZALVOTODeployDatabase();
+
+        public void Execute(string procedure, TransferList data) => throw new NotImplementedException();
+
+        public void RefreshComputers(List<ComputerId> computerIds) => throw new NotImplementedException();
+    }
+
+    internal sealed class ZALVOTODeploySettings
+    {
+        public static ZALVOTODeploySettings Current { get; } = new ZALVOTODeploySettings();
+
+        public void Init()
+        {
+        }
+    }
+
+    internal sealed class ZALVOTODeployServer
+    {
+        public static ZALVOTODeployServer Current { get; } = new ZALVOTODeployServer();
+
+        public Publisher BeginDeploymentRefresh { get; } = new Publisher();
+
+        public Publisher<string> EnqueueDeploymentRefresh { get; } = new Publisher<string>();
+    }
+}
