@@ -3,6 +3,7 @@
 // database logs each call it is given.
 using System;
 using System.Collections.Generic;
+using QuabeNix.Diagnostics;
 using QuabeNix.Integration;
 
 namespace QuabeNix.ZALVOTOInventory.Integration
@@ -11,7 +12,14 @@ namespace QuabeNix.ZALVOTOInventory.Integration
     {
         public static ZALVOTODeployInstallation Current { get; private set; } = new ZALVOTODeployInstallation();
 
-        public static void Initialize() => throw new NotImplementedException();
+        /// <summary>
+        /// Looks for the deployment product; it is not installed here.
+        /// </summary>
+        public static void Initialize()
+        {
+            Current = new ZALVOTODeployInstallation();
+            Log.Current.Info("Deployment product not installed");
+        }
 
         public bool IsCompatibleMode { get; set; }
 
