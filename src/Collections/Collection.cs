@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using QuabeNix.Data;
 
 namespace QuabeNix.ZALVOTOInventory.Collections
@@ -86,7 +87,13 @@ namespace QuabeNix.ZALVOTOInventory.Collections
 
         public void DeleteCollectionComputersRefresh(long id) => throw new NotImplementedException();
 
-        public IEnumerable<ComputerId> GetComputerIds(CollectionId collectionId) => throw new NotImplementedException();
+        public IEnumerable<ComputerId> GetComputerIds(CollectionId collectionId)
+        {
+            using (var connection = DatabaseManager.Current.Connect())
+            {
+                return connection.QueryIds<ComputerId>("select ComputerId from CollectionComputers where CollectionId = @0 and IsMember order by ComputerId", collectionId).ToList();
+            }
+        }
     }
 
     internal sealed class ActiveDirectoryCollectionDataManager

@@ -6,7 +6,7 @@ namespace QuabeNix
 {
     public sealed class AppInfo
     {
-        private static string _dataFolder;
+        private const string DataFolderVariable = "ZALVOTO_INVENTORY_DATA";
 
         private AppInfo()
         {
@@ -29,12 +29,13 @@ namespace QuabeNix
         public static AppInfo Executing { get; } = new AppInfo();
 
         /// <summary>
-        /// The product's data folder; tests point it at a temporary folder.
+        /// The product's data folder; tests point it at a temporary folder, which other AppDomains
+        /// of the process see through the environment.
         /// </summary>
         public string ProductCommonAppDataFolder
         {
-            get => _dataFolder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "QuabeNix", "ZALVOTO Inventory");
-            internal set => _dataFolder = value;
+            get => Environment.GetEnvironmentVariable(DataFolderVariable) ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "QuabeNix", "ZALVOTO Inventory");
+            internal set => Environment.SetEnvironmentVariable(DataFolderVariable, value);
         }
 
         public string AssemblyDirectory => Path.GetDirectoryName(typeof(AppInfo).Assembly.Location);
