@@ -103,7 +103,22 @@ namespace QuabeNix.ZALVOTOInventory
     {
         public TimeSpan Age { get; set; }
 
-        public IEnumerable<ComputerId> GetPendingComputerIds(ScanProfileId scanProfileId, DateTime from, DateTime to) => throw new NotImplementedException();
+        /// <summary>
+        /// Computers that may be scanned, with no unfinished scan and no scan with the profile
+        /// finished within Age before to.
+        /// </summary>
+        public IEnumerable<ComputerId> GetPendingComputerIds(ScanProfileId scanProfileId, DateTime from, DateTime to)
+        {
+            using (var connection = DatabaseManager.Current.Connect())
+            {
+                return connection.QueryIds<ComputerId>(
+                    @"select ComputerId from Computers c where AllowScan = 1
+                        and not exists (select 1 from ComputerScans s where s.ComputerId = c.ComputerId and s.Finished is null)
+                        and not exists (select 1 from ComputerScans s where s.ComputerId = c.ComputerId and s.ScanProfileId = @0 and s.Finished >= @1)
+                        order by ComputerId",
+                    scanProfileId, to - Age).ToList();
+            }
+        }
 
         internal override void Read(System.Xml.Linq.XElement element)
         {

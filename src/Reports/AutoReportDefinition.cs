@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using QuabeNix.Data;
 using QuabeNix.ScheduleTriggers;
 
@@ -29,15 +30,30 @@ namespace QuabeNix.ZALVOTOInventory.Reports
     /// </summary>
     internal sealed class AutoReportDefinition
     {
-        public AutoReportDefinitionId Id { get; private set; }
+        internal AutoReportDefinition(IDataRow row)
+        {
+            Id = row["AutoReportDefinitionId"].AsRowId<AutoReportDefinitionId>();
+            ScheduleTriggers = ScheduleTriggerCollection.Parse(row["ScheduleTriggers"].AsString());
+            LastRunDate = row["LastRunDate"].Reflect().AsDateTime();
+            RunNow = row["RunNow"].AsLong() != 0;
+        }
 
-        public ScheduleTriggerCollection ScheduleTriggers { get; private set; }
+        public AutoReportDefinitionId Id { get; }
+
+        public ScheduleTriggerCollection ScheduleTriggers { get; }
 
         public DateTime? LastRunDate { get; set; }
 
         public bool RunNow { get; set; }
 
-        public void Save() => throw new NotImplementedException();
+        public void Save()
+        {
+            using (var connection = DatabaseManager.Current.Connect())
+            {
+                connection.Execute("update AutoReportDefinitions set LastRunDate = @1, RunNow = @2 where AutoReportDefinitionId = @0", Id, LastRunDate, RunNow);
+            }
+            AutoReportDefinitionServer.Current.Updated.Publish(Id);
+        }
     }
 
     internal sealed class AutoReportDefinitionServer
@@ -50,8 +66,20 @@ namespace QuabeNix.ZALVOTOInventory.Reports
 
         public Publisher<AutoReportDefinitionId> Updated { get; } = new Publisher<AutoReportDefinitionId>();
 
-        public IEnumerable<AutoReportDefinition> OpenAll() => throw new NotImplementedException();
+        public IEnumerable<AutoReportDefinition> OpenAll() => OpenWhere("1 = 1");
 
-        public AutoReportDefinition Open(AutoReportDefinitionId id) => throw new NotImplementedException();
+        /// <summary>
+        /// Null when the definition is not stored.
+        /// </summary>
+        public AutoReportDefinition Open(AutoReportDefinitionId id) => OpenWhere("AutoReportDefinitionId = @0", id).FirstOrDefault();
+
+        private static List<AutoReportDefinition> OpenWhere(string condition, params object[] args)
+        {
+            using (var connection = DatabaseManager.Current.Connect())
+            {
+                return connection.Query("select * from AutoReportDefinitions where " + condition + " order by AutoReportDefinitionId", args)
+                    .Select(row => new AutoReportDefinition(row)).ToList();
+            }
+        }
     }
 }

@@ -61,7 +61,8 @@ namespace QuabeNix.ScheduleTriggers
             }
             else if (Interval.HasValue && Interval.Value > TimeSpan.Zero)
             {
-                var intervals = (long)Math.Ceiling((after - StartDateTime).Ticks / (double)Interval.Value.Ticks);
+                // Whole ticks: a double loses precision over long spans and can land before after.
+                var intervals = ((after - StartDateTime).Ticks + Interval.Value.Ticks - 1) / Interval.Value.Ticks;
                 next = StartDateTime + TimeSpan.FromTicks(intervals * Interval.Value.Ticks);
             }
             else
