@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using QuabeNix.Authentication;
 using QuabeNix.Data;
@@ -114,13 +115,46 @@ namespace QuabeNix.ZALVOTOInventory
     internal sealed class PowerShellErrorHandlingWrapper
     {
         private const string CertificateFile = "ZALVOTO.cer";
+        private const string WrapperFile = "Error Handling Wrapper.ps1";
 
         public static PowerShellErrorHandlingWrapper Current { get; } = new PowerShellErrorHandlingWrapper();
 
-        public string Script => throw new NotImplementedException();
+        /// <summary>
+        /// Runs the script named on the first line of parameters.txt; a script refused by the
+        /// security policy exits 37106, any other error 1, else the script's own exit code.
+        /// </summary>
+        public string Script => string.Join(Environment.NewLine,
+            "$ErrorActionPreference = 'Stop'",
+            "try",
+            "{",
+            "    $script = (Get-Content -LiteralPath (Join-Path $PSScriptRoot 'parameters.txt') | Select-Object -First 1).Trim()",
+            "    & (Join-Path $PSScriptRoot $script)",
+            "    exit $LASTEXITCODE",
+            "}",
+            "catch [System.Management.Automation.PSSecurityException]",
+            "{",
+            "    Write-Output $_.Exception.Message",
+            "    exit 37106",
+            "}",
+            "catch",
+            "{",
+            "    Write-Output $_",
+            "    exit 1",
+            "}");
 
-        public void PrepareCertFile(IFileCopy target) => throw new NotImplementedException();
+        /// <summary>
+        /// Pushes the certificate the wrapper is signed with, ZALVOTO.cer in the data folder.
+        /// </summary>
+        public void PrepareCertFile(IFileCopy target) =>
+            target.AddFileToExec(Path.Combine(AppInfo.Entry.ProductCommonAppDataFolder, CertificateFile), CertificateFile, false, true);
 
-        public string GetParametersWith_Command(bool installCertificate) => throw new NotImplementedException();
+        /// <summary>
+        /// PowerShell.exe's arguments: run the wrapper, after trusting the pushed certificate when
+        /// asked, and exit with its code.
+        /// </summary>
+        public string GetParametersWith_Command(bool installCertificate) =>
+            "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command \"& { " +
+            (installCertificate ? $"Import-Certificate -FilePath '.\\{CertificateFile}' -CertStoreLocation Cert:\\LocalMachine\\TrustedPublisher | Out-Null; " : "") +
+            $"& '.\\{WrapperFile}'; exit $LASTEXITCODE }}\"";
     }
 }

@@ -32,9 +32,23 @@ namespace QuabeNix.ZALVOTOInventory.Integration
     {
         public static ZALVOTODeployDatabase Current { get; } = new ZALVOTODeployDatabase();
 
-        public void Execute(string procedure, TransferList data) => throw new NotImplementedException();
+        /// <summary>
+        /// Every call received, as logged.
+        /// </summary>
+        public List<string> Calls { get; } = new List<string>();
 
-        public void RefreshComputers(List<ComputerId> computerIds) => throw new NotImplementedException();
+        public void Execute(string procedure, TransferList data) => Record(procedure + ": " + string.Join("; ", data.ListItems));
+
+        public void RefreshComputers(List<ComputerId> computerIds) => Record("RefreshComputers: " + string.Join(", ", computerIds));
+
+        private void Record(string call)
+        {
+            lock (Calls)
+            {
+                Calls.Add(call);
+            }
+            Log.Current.Info("Deployment database call " + call);
+        }
     }
 
     internal sealed class ZALVOTODeploySettings
