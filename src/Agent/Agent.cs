@@ -196,6 +196,11 @@ namespace QuabeNix.ZALVOTOInventory.Agent
     /// </summary>
     internal sealed class InstallAgentStep : IRemoteStep
     {
+        private const string ConfigFileName = "Agent.Config.xml";
+
+        private static string InstallerPath =>
+            SettingsTable.Get("AgentServer.InstallerPath", Path.Combine(AppInfo.Entry.ProductCommonAppDataFolder, "ZALVOTOInventoryAgent.msi"));
+
         public InstallAgentStep(ComputerId computerId, AgentInstallerState installerState)
         {
             ComputerId = computerId;
@@ -233,11 +238,6 @@ namespace QuabeNix.ZALVOTOInventory.Agent
             reasonForFailure = outputLog = string.Empty;
             return true;
         }
-
-        private const string ConfigFileName = "Agent.Config.xml";
-
-        private static string InstallerPath =>
-            SettingsTable.Get("AgentServer.InstallerPath", Path.Combine(AppInfo.Entry.ProductCommonAppDataFolder, "ZALVOTOInventoryAgent.msi"));
 
         public string GetCommandText(ITargetInfo target) =>
             InstallerState == AgentInstallerState.Uninstalling

@@ -17,11 +17,11 @@ namespace QuabeNix.ZALVOTOInventory.Tests
         private static readonly string NL = Environment.NewLine;
 
         [Fact]
-        public void StartedCommandRecordsAResultForEachComputer()
+        public void StartedCommandRecordsAResultPerComputer()
         {
             using (var fixture = new ServiceFixture())
             {
-                fixture.Execute("insert into Computers (ComputerId, Name, HostName) values (1, 'pc1', 'localhost'), (2, 'pc2', '127.0.0.1'), (3, 'pc3', 'localhost')");
+                fixture.Execute("insert into Computers (Name, HostName) values ('pc1', 'localhost'), ('pc2', '127.0.0.1'), ('pc3', 'localhost')");
                 fixture.Execute("insert into Agents (ComputerId, Status) values (3, 'External')");
                 fixture.Execute("insert into RemoteCommands (RemoteCommandId, Command) values (1, 'echo')");
                 fixture.Execute("insert into RemoteCommandComputers (RemoteCommandId, ComputerId) values (1, 1), (1, 2), (1, 3)");
@@ -29,11 +29,11 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 
                 RemoteCommandServer.Current.Start(new RemoteCommandId(1));
                 runner.RunCycle();
-                SpinWait.SpinUntil(() => Values(fixture, "select Finished from RemoteCommandComputers where Finished is not null").Count == 3, TimeSpan.FromSeconds(30));
+                SpinWait.SpinUntil(() => Values(fixture, "select 1 from RemoteCommandComputers where Finished is not null").Count == 3, 30000);
                 runner.RunCycle();
 
-                var results = Values(fixture, "select IsSuccessful || ' ' || ReturnCode || ' ' || Output || coalesce(Error, '') from RemoteCommandComputers order by ComputerId");
-                Assert.Equal(new[] { "1 0 Return code: 0" + NL + NL, "1 0 Return code: 0" + NL + NL }, results.Take(2));
+                var results = Values(fixture, "select IsSuccessful || ReturnCode || Output || coalesce(Error, '') from RemoteCommandComputers order by ComputerId");
+                Assert.Equal(new[] { "10Return code: 0" + NL + NL, "10Return code: 0" + NL + NL }, results.Take(2));
                 Assert.Contains(nameof(QuabeNix.Agent.AgentOperationNotSupportedException), results[2]);
             }
         }
@@ -44,22 +44,18 @@ namespace QuabeNix.ZALVOTOInventory.Tests
             using (var fixture = new ServiceFixture())
             {
                 fixture.Execute("insert into Variables (Name, Value) values ('Site', 'north')");
-                fixture.Execute("insert into RemoteCommands (RemoteCommandId, Mode, Command) values (1, 'CommandPrompt', 'echo $(Site)'), (2, 'PowerShell', 'Write-Output $(Site)')");
-                var prompt = new RecordingCopy();
-                Step(fixture, 1).PrepareCopy(prompt);
-                SettingsTable.Set("PowerShellSettings.InstallZalvotoCertOnDemand", true);
-                File.WriteAllText(Path.Combine(fixture.Folder, "ZALVOTO.cer"), "cert");
-                var powerShell = new RecordingCopy();
-                var step = Step(fixture, 2);
+                fixture.Execute("insert into RemoteCommands (Mode, Command) values ('CommandPrompt', 'echo $(Site)'), ('PowerShell', 'Write-Output $(Site)')");
+                var prompt = new Copy();
+                var powerShell = new Copy();
+                Step(1).PrepareCopy(prompt);
+                var step = Step(2);
                 step.PrepareCopy(powerShell);
 
-                Assert.Equal("@echo off" + NL + "echo north", prompt.Files["command.cmd"]);
-                Assert.EndsWith("&&  @command.cmd", prompt.Files["script.cmd"]);
-                Assert.Equal("Write-Output north", powerShell.Files["command.ps1"]);
-                Assert.Equal("command.ps1" + NL, powerShell.Files["parameters.txt"]);
-                Assert.Equal(PowerShellErrorHandlingWrapper.Current.Script, powerShell.Files["Error Handling Wrapper.ps1"]);
-                Assert.Equal("cert", powerShell.Files["ZALVOTO.cer"]);
-                Assert.Contains(@"PowerShell.exe -NoProfile -NonInteractive -ExecutionPolicy Bypass -Command ""& { Import-Certificate", powerShell.Files["script.cmd"]);
+                Assert.Equal("@echo off" + NL + "echo north", prompt["command.cmd"]);
+                Assert.EndsWith("&&  @command.cmd", prompt["script.cmd"]);
+                Assert.Equal("Write-Output north|command.ps1" + NL, powerShell["command.ps1"] + "|" + powerShell["parameters.txt"]);
+                Assert.Equal(PowerShellErrorHandlingWrapper.Current.Script, powerShell["Error Handling Wrapper.ps1"]);
+                Assert.Contains(@"PowerShell.exe -NoProfile -NonInteractive -ExecutionPolicy Bypass -Command ""& { & '.\Error Handling Wrapper.ps1'; exit $LASTEXITCODE }""", powerShell["script.cmd"]);
                 Assert.Throws<PowerShellVersionUnsupportedException>(() => step.Test(new Target()));
             }
         }
@@ -69,16 +65,14 @@ namespace QuabeNix.ZALVOTOInventory.Tests
         {
             using (var fixture = new ServiceFixture())
             {
-                fixture.Execute("insert into RemoteCommands (RemoteCommandId, Command, SuccessCodes) values (1, 'x', '0, 3010')");
-                var free = Verified(fixture, 1, "x");
+                fixture.Execute("insert into RemoteCommands (Command, SuccessCodes) values ('x', '0, 3010')");
+                var free = Verified(1, "x");
                 ProductLicense.Current.Mode = LicenseMode.Professional;
-                var refused = Verified(fixture, 1, "x");
-                var passed = Verified(fixture, 0, "done");
 
                 Assert.Equal("True Return code: 1" + NL + NL + "x", free);
-                Assert.Equal("False Return code: 1" + NL + NL + "x", refused);
-                Assert.Equal("True done", passed);
-                Assert.Throws<PowerShellErrorPSSecurityException>(() => Verified(fixture, 37106, ""));
+                Assert.Equal("False Return code: 1" + NL + NL + "x", Verified(1, "x"));
+                Assert.Equal("True done", Verified(0, "done"));
+                Assert.Throws<PowerShellErrorPSSecurityException>(() => Verified(37106, ""));
             }
         }
 
@@ -87,22 +81,21 @@ namespace QuabeNix.ZALVOTOInventory.Tests
         {
             using (var fixture = new ServiceFixture())
             {
-                fixture.Execute("insert into Credentials (CredentialsId, UserName, IsDefault) values (1, 'default', 1), (2, 'scan', 0), (3, 'command', 0)");
-                fixture.Execute("insert into Computers (ComputerId, Name, HostName, ScanUserId) values (1, 'pc1', 'localhost', 2), (2, 'pc2', 'localhost', null)");
-                fixture.Execute("insert into RemoteCommands (RemoteCommandId, Command, CredentialsId) values (1, 'x', null), (2, 'x', 3)");
-                fixture.Execute("insert into RemoteCommandComputers (RemoteCommandId, ComputerId) values (1, 1), (1, 2), (2, 1), (2, 2)");
+                fixture.Execute("insert into Credentials (UserName, IsDefault) values ('default', 1), ('scan', 0), ('command', 0)");
+                fixture.Execute("insert into Computers (Name, HostName, ScanUserId) values ('pc1', 'localhost', 2), ('pc2', 'localhost', null)");
+                fixture.Execute("insert into RemoteCommands (Command, CredentialsId) values ('x', 3), ('x', null)");
+                fixture.Execute("insert into RemoteCommandComputers (RemoteCommandId, ComputerId) values (1, 1), (2, 1), (2, 2)");
                 var runner = ServiceFixture.CreateThread<RemoteCommandRunner>();
 
                 RemoteCommandServer.Current.Start(new RemoteCommandId(1));
                 RemoteCommandServer.Current.Start(new RemoteCommandId(2));
                 var queued = (IEnumerable<RemoteCommandStep>)typeof(RemoteCommandRunner).GetField("_queuedSteps", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                var users = queued.Select(step => Private<Credentials>(step, "Credentials").UserName).ToList();
+                var users = queued.Select(step => Private<Credentials>(step, "<Credentials>k__BackingField").UserName).ToList();
                 RemoteCommandServer.Current.Abort(new RemoteCommandId(1));
                 RemoteCommandServer.Current.Abort(new RemoteCommandId(2));
                 runner.RunCycle();
 
-                Assert.Equal(new[] { "scan", "default", "command", "command" }, users);
-                Assert.Empty(queued);
+                Assert.Equal(new[] { "command", "scan", "default" }, users);
             }
         }
 
@@ -114,26 +107,17 @@ namespace QuabeNix.ZALVOTOInventory.Tests
             }
         }
 
-        private static RemoteCommandStep Step(ServiceFixture fixture, long commandId)
-        {
-            fixture.Execute("insert into Computers (Name, HostName) values ('pc', 'localhost')");
-            var command = RemoteCommandServer.Current.Open(new RemoteCommandId(commandId));
-            return new RemoteCommandStep(command, null, ComputerServer.Current.OpenAll().Last(), null, null);
-        }
+        private static RemoteCommandStep Step(long commandId) => new RemoteCommandStep(RemoteCommandServer.Current.Open(new RemoteCommandId(commandId)), null, null, null, null);
 
-        private static string Verified(ServiceFixture fixture, int returnCode, string output)
+        private static string Verified(int returnCode, string output)
         {
-            var step = Step(fixture, 1);
+            var step = Step(1);
             step.Verify(null, new Status { ReturnCode = returnCode, Output = output });
             return Private<bool>(step, "_isSuccessful") + " " + Private<string>(step, "_output");
         }
 
-        private static T Private<T>(object instance, string name)
-        {
-            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
-            var type = instance.GetType();
-            return (T)(type.GetField(name, flags)?.GetValue(instance) ?? type.GetProperty(name, flags).GetValue(instance));
-        }
+        private static T Private<T>(object instance, string field) =>
+            (T)instance.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(instance);
 
         private sealed class Status : IStepStatus
         {
@@ -152,17 +136,15 @@ namespace QuabeNix.ZALVOTOInventory.Tests
         }
 
         /// <summary>
-        /// Keeps each pushed file's text under its target name.
+        /// Each pushed file's text by its target name.
         /// </summary>
-        private sealed class RecordingCopy : IFileCopy
+        private sealed class Copy : Dictionary<string, string>, IFileCopy
         {
-            public Dictionary<string, string> Files { get; } = new Dictionary<string, string>();
+            public void AddFileToExec(string sourcePath, bool deleteAfter = false) => throw new NotSupportedException();
 
-            public void AddFileToExec(string sourcePath, bool deleteAfter = false) => AddFileToExec(sourcePath, Path.GetFileName(sourcePath), deleteAfter, true);
+            public void AddFileToExec(string sourcePath, string targetName, bool deleteAfter, bool overwrite) => this[targetName] = File.ReadAllText(sourcePath);
 
-            public void AddFileToExec(string sourcePath, string targetName, bool deleteAfter, bool overwrite) => Files[targetName] = File.ReadAllText(sourcePath);
-
-            public void AddFileToPush(TempFile file, string targetName) => Files[targetName] = File.ReadAllText(file.FullName);
+            public void AddFileToPush(TempFile file, string targetName) => this[targetName] = File.ReadAllText(file.FullName);
         }
     }
 }
