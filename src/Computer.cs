@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using QuabeNix.Authentication;
@@ -127,10 +129,47 @@ namespace QuabeNix.ZALVOTOInventory
         /// subnet.
         /// </summary>
         public static IEnumerable<WakeAddress> GetWakeAddresses(Computer computer, string macAddress) =>
-            throw new NotImplementedException();
+            new[] { new WakeAddress(macAddress.IsNotEmpty() ? macAddress : computer.MacAddress, computer.IPAddress.AsIpAddress(), computer.Subnet) };
 
-        public static Task<bool> SendWakeAsync(Computer computer, string macAddress, CancellationToken cancellationToken) =>
-            throw new NotImplementedException();
+        /// <summary>
+        /// Sends magic packets (6 x 0xFF, then the MAC 16 times) to UDP port 9 of the computer's
+        /// address and of its subnet's directed broadcast. A computer whose subnet holds none of
+        /// this machine's addresses is also handed to the distributed wake. False when there is no
+        /// MAC to wake.
+        /// </summary>
+        public static async Task<bool> SendWakeAsync(Computer computer, string macAddress, CancellationToken cancellationToken)
+        {
+            var sent = false;
+            foreach (var wakeAddress in GetWakeAddresses(computer, macAddress).Where(item => item.MacAddress.IsNotEmpty()))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                var text = wakeAddress.MacAddress.Replace("-", "").Replace(":", "");
+                var mac = Enumerable.Range(0, 6).Select(index => Convert.ToByte(text.Substring(index * 2, 2), 16)).ToArray();
+                var packet = Enumerable.Repeat((byte)0xFF, 6).Concat(Enumerable.Repeat(mac, 16).SelectMany(item => item)).ToArray();
+                var targets = new List<IPAddress> { wakeAddress.Address };
+                var subnet = wakeAddress.Subnet as string;
+                if (subnet.IsNotEmpty())
+                {
+                    Network.GetIPAddressRangeFromSubnetOrIp(subnet, out var start, out var count);
+                    targets.Add((start.IPAddressToInt() + count - 1).IntToIPAddress());
+                    var isLocal = NetworkInterface.GetAllNetworkInterfaces().SelectMany(item => item.GetIPProperties().UnicastAddresses)
+                        .Any(item => item.Address.AddressFamily == AddressFamily.InterNetwork && item.Address.IPAddressToInt() - start.IPAddressToInt() < count);
+                    if (!isLocal)
+                    {
+                        ComputerServer.Current.RaiseDistributedWakeComputer(new ComputerServer.DistributedWakeArgs(computer.Id, macAddress));
+                    }
+                }
+                using (var client = new UdpClient { EnableBroadcast = true })
+                {
+                    foreach (var target in targets.Where(item => item != null))
+                    {
+                        await client.SendAsync(packet, packet.Length, new IPEndPoint(target, 9));
+                        sent = true;
+                    }
+                }
+            }
+            return sent;
+        }
 
         public static void SetRequiresDotNet(ComputerId computerId)
         {
@@ -275,7 +314,16 @@ namespace QuabeNix.ZALVOTOInventory
 
         public Computer GetByIpAddress(IPAddress address) => OpenWhere("IPAddress = @0", address.ToString());
 
-        public IEnumerable<ComputerId> GetOnlineSubnetComputers(ComputerId computerId) => throw new NotImplementedException();
+        /// <summary>
+        /// The online computers of the given computer's subnet, other than it.
+        /// </summary>
+        public IEnumerable<ComputerId> GetOnlineSubnetComputers(ComputerId computerId)
+        {
+            using (var connection = DatabaseManager.Current.Connect())
+            {
+                return connection.QueryIds<ComputerId>("select ComputerId from Computers where IsOnline = 1 and ComputerId <> @0 and Subnet = (select Subnet from Computers where ComputerId = @0)", computerId).ToList();
+            }
+        }
 
         /// <summary>
         /// Records a heartbeat; a computer that was offline gets the time it came online.

@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using QuabeNix.Authentication;
 using QuabeNix.Data;
+using QuabeNix.Net;
+using QuabeNix.Runner;
 
 namespace QuabeNix.ZALVOTOInventory.NetworkDiscovery
 {
@@ -31,6 +35,11 @@ namespace QuabeNix.ZALVOTOInventory.NetworkDiscovery
     /// </summary>
     internal sealed class NetworkDiscovery
     {
+        internal NetworkDiscovery(IDataRow row)
+        {
+            Load(row);
+        }
+
         public NetworkDiscoveryId Id { get; private set; }
 
         public DiscoveryStatus Status { get; private set; }
@@ -45,7 +54,24 @@ namespace QuabeNix.ZALVOTOInventory.NetworkDiscovery
 
         public CredentialsId ScanUserId { get; private set; }
 
-        public void Reopen() => throw new NotImplementedException();
+        public void Reopen()
+        {
+            using (var connection = DatabaseManager.Current.Connect())
+            {
+                Load(connection.Query("select * from NetworkDiscoveries where NetworkDiscoveryId = @0", Id).Single());
+            }
+        }
+
+        private void Load(IDataRow row)
+        {
+            Id = row["NetworkDiscoveryId"].AsRowId<NetworkDiscoveryId>();
+            Status = (DiscoveryStatus)Enum.Parse(typeof(DiscoveryStatus), row["Status"].AsString());
+            UseSubnet = row["UseSubnet"].AsLong() != 0;
+            Subnet = row["Subnet"].AsString();
+            IPRangeFrom = row["IPRangeFrom"].AsString();
+            IPRangeTo = row["IPRangeTo"].AsString();
+            ScanUserId = row["ScanUserId"].AsRowId<CredentialsId>();
+        }
     }
 
     internal sealed class NetworkDiscoveryServer
@@ -60,30 +86,95 @@ namespace QuabeNix.ZALVOTOInventory.NetworkDiscovery
 
         public void AbortRunningDiscoveries()
         {
+            List<NetworkDiscoveryId> ids;
+            using (var connection = DatabaseManager.Current.Connect())
+            {
+                ids = connection.QueryIds<NetworkDiscoveryId>("select NetworkDiscoveryId from NetworkDiscoveries where Status = @0", DiscoveryStatus.Running).ToList();
+            }
+            foreach (var id in ids)
+            {
+                SetStatus(id, DiscoveryStatus.Aborted);
+            }
         }
 
-        public void UpdateFinished(IEnumerable<NetworkDiscoveryId> ids) => throw new NotImplementedException();
+        /// <summary>
+        /// Marks the discoveries Completed with their finish time.
+        /// </summary>
+        public void UpdateFinished(IEnumerable<NetworkDiscoveryId> ids)
+        {
+            foreach (var id in ids)
+            {
+                Execute("update NetworkDiscoveries set Status = @1, Finished = @2 where NetworkDiscoveryId = @0", id, DiscoveryStatus.Completed, DateTime.Now);
+                Updated.Publish(id);
+            }
+        }
 
-        public void IncrementExcluded(NetworkDiscoveryId id) => throw new NotImplementedException();
+        public void IncrementExcluded(NetworkDiscoveryId id) => Execute("update NetworkDiscoveries set Excluded = Excluded + 1 where NetworkDiscoveryId = @0", id);
 
-        public void IncrementFound(NetworkDiscoveryId id) => throw new NotImplementedException();
+        public void IncrementFound(NetworkDiscoveryId id) => Execute("update NetworkDiscoveries set Found = Found + 1 where NetworkDiscoveryId = @0", id);
 
-        public void IncrementCompleted(NetworkDiscoveryId id, int count) => throw new NotImplementedException();
+        public void IncrementCompleted(NetworkDiscoveryId id, int count) =>
+            Execute("update NetworkDiscoveries set Completed = Completed + @1 where NetworkDiscoveryId = @0", id, count);
 
-        public IEnumerable<NetworkDiscovery> OpenQueued() => throw new NotImplementedException();
+        public IEnumerable<NetworkDiscovery> OpenQueued()
+        {
+            using (var connection = DatabaseManager.Current.Connect())
+            {
+                return connection.Query("select * from NetworkDiscoveries where Status = @0 order by NetworkDiscoveryId", DiscoveryStatus.Queued)
+                    .Select(row => new NetworkDiscovery(row)).ToList();
+            }
+        }
 
-        public void SetInitialStatus(NetworkDiscoveryId id, int excluded, int total) => throw new NotImplementedException();
+        /// <summary>
+        /// Stores the counts of a discovery whose addresses are queued and marks it Running.
+        /// </summary>
+        public void SetInitialStatus(NetworkDiscoveryId id, int excluded, int total)
+        {
+            Execute("update NetworkDiscoveries set Status = @1, Excluded = @2, Total = @3 where NetworkDiscoveryId = @0", id, DiscoveryStatus.Running, excluded, total);
+            Updated.Publish(id);
+        }
 
-        public void SetStatus(NetworkDiscoveryId id, DiscoveryStatus status) => throw new NotImplementedException();
+        public void SetStatus(NetworkDiscoveryId id, DiscoveryStatus status)
+        {
+            Execute("update NetworkDiscoveries set Status = @1 where NetworkDiscoveryId = @0", id, status);
+            Updated.Publish(id);
+        }
+
+        private static void Execute(string sql, params object[] args)
+        {
+            using (var connection = DatabaseManager.Current.Connect())
+            {
+                connection.Execute(sql, args);
+            }
+        }
     }
 
+    /// <summary>
+    /// A stored pattern, with * for any text, that excludes the addresses or host names it matches.
+    /// </summary>
     internal sealed class NetworkDiscoveryFilter
     {
-        public static IEnumerable<NetworkDiscoveryFilter> AllFilters => throw new NotImplementedException();
+        private readonly Regex _pattern;
 
-        public bool IsHostnameExcluded(string hostName) => throw new NotImplementedException();
+        private NetworkDiscoveryFilter(string pattern)
+        {
+            _pattern = new Regex("^" + Regex.Escape(pattern.Trim()).Replace(@"\*", ".*") + "$", RegexOptions.IgnoreCase);
+        }
 
-        public bool IsAddressExcluded(IPAddress address) => throw new NotImplementedException();
+        public static IEnumerable<NetworkDiscoveryFilter> AllFilters
+        {
+            get
+            {
+                using (var connection = DatabaseManager.Current.Connect())
+                {
+                    return connection.Query("select Pattern from NetworkDiscoveryFilters").Select(row => new NetworkDiscoveryFilter(row["Pattern"].AsString())).ToList();
+                }
+            }
+        }
+
+        public bool IsHostnameExcluded(string hostName) => hostName != null && _pattern.IsMatch(hostName);
+
+        public bool IsAddressExcluded(IPAddress address) => _pattern.IsMatch(address.ToString());
     }
 
     /// <summary>
@@ -114,8 +205,34 @@ namespace QuabeNix.ZALVOTOInventory.NetworkDiscovery
 
         public string ActualHostName { get; private set; }
 
-        public override Task<bool> PingAsync(CancellationToken cancellationToken) => throw new NotImplementedException();
+        /// <summary>
+        /// Works before it returns, as the heartbeat thread does not await it. A pre-ping only
+        /// pings; a full heartbeat also looks the name up and checks the inventory for the address
+        /// or name.
+        /// </summary>
+        public override Task<bool> PingAsync(CancellationToken cancellationToken)
+        {
+            IsOnline = PingHostAsync(Address.ToString()).Result;
+            if (!PrePing)
+            {
+                IPHostEntry entry = null;
+                HostName = Network.TryLookupHostEntry(Address, ref entry) && !entry.HostName.IsIpAddress() ? entry.HostName : null;
+                ActualHostName = HostName ?? Address.ToString();
+                IsDuplicate = ComputerDataManager.Current.GetByIpAddress(Address) != null || HostName != null &&
+                    (ComputerServer.Current.GetIdForHostName(HostName) ?? ComputerServer.Current.GetIdForName(new TargetHostName(HostName).ShortName)) != null;
+            }
+            IsTested = true;
+            return Task.FromResult(IsOnline);
+        }
 
-        public void Reset() => throw new NotImplementedException();
+        /// <summary>
+        /// Makes a pre-pinged item a full heartbeat for the next round.
+        /// </summary>
+        public void Reset()
+        {
+            PrePing = false;
+            IsTested = false;
+            IsOnline = false;
+        }
     }
 }
