@@ -15,7 +15,6 @@ namespace QuabeNix.ZALVOTOInventory.Tests
         {
             using (var fixture = new ServiceFixture())
             {
-                ApplicationRegistrar.RegisterEntryAssembly<WelnoRexAssembly>();
                 fixture.Execute("insert into Agents (ComputerId, Status, LastContact) values (1, 'Internal', @0), (2, 'Internal', @1)", DateTime.Now.AddMinutes(-20), DateTime.Now.AddMinutes(-1));
                 var statusUpdate = ServiceFixture.CreateThread<AgentStatusUpdateThread>();
 

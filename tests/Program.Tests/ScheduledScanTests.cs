@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using QuabeNix.License;
 using QuabeNix.ScheduleTriggers;
-using QuabeNix.Service;
 using Xunit;
 
 namespace QuabeNix.ZALVOTOInventory.Tests
@@ -26,11 +24,6 @@ namespace QuabeNix.ZALVOTOInventory.Tests
                 fixture.Execute("insert into CollectionComputers (CollectionId, ComputerId, IsMember) values (5, 3, 1)");
                 ComputerDataManager.Current.SetHeartbeat(new ComputerId(1), true, DateTime.Now);
                 ComputerDataManager.Current.SetHeartbeat(new ComputerId(3), true, DateTime.Now);
-
-                // The pass stops early when the thread is not running, as the server's threads are.
-                var isRunning = typeof(ServiceThread).GetProperty("IsRunning", BindingFlags.Instance | BindingFlags.NonPublic);
-                isRunning.SetValue(freeThread, true);
-                isRunning.SetValue(thread, true);
 
                 freeThread.RunCycle();
                 ProductLicense.Current.Mode = LicenseMode.Professional;

@@ -16,10 +16,17 @@ namespace QuabeNix.ZALVOTOInventory.Tests
     /// </summary>
     internal sealed class ServiceFixture : IDisposable
     {
+        private static bool _registered;
+
         public ServiceFixture()
         {
-            // The program's static constructor registers the service threads.
-            _ = Program.Info;
+            // As Main does: the static constructor registers the threads, the entry assembly its
+            // services.
+            if (!_registered)
+            {
+                ApplicationRegistrar.RegisterEntryAssembly<WelnoRexAssembly>();
+                _registered = true;
+            }
             Folder = Path.Combine(Path.GetTempPath(), "inventory-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             AppInfo.Entry.ProductCommonAppDataFolder = Folder;

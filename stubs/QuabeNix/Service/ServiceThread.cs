@@ -91,9 +91,16 @@ namespace QuabeNix.Service
         }
 
         /// <summary>
-        /// One cycle: Execute when CanExecute allows; true when Execute ran.
+        /// One cycle of a running thread, for tests: Execute when CanExecute allows; true when
+        /// Execute ran.
         /// </summary>
         internal bool RunCycle()
+        {
+            IsRunning = true;
+            return Cycle();
+        }
+
+        private bool Cycle()
         {
             if (!CanExecute())
             {
@@ -113,7 +120,7 @@ namespace QuabeNix.Service
             {
                 try
                 {
-                    RunCycle();
+                    Cycle();
                 }
                 catch (OperationCanceledException) when (!IsRunning)
                 {
