@@ -29,10 +29,9 @@ namespace QuabeNix.Data.SQLite
         private SqliteConnection(string fileName)
         {
             _fileName = fileName;
-            _connection = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + fileName + ";Version=3;Default Timeout=60");
+            _connection = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + fileName + ";Version=3;Default Timeout=60;Journal Mode=WAL");
             _connection.Open();
             Execute("pragma busy_timeout = 60000");
-            Execute("pragma journal_mode = WAL");
         }
 
         internal static SqliteConnection Open(string fileName)
