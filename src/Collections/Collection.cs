@@ -216,15 +216,17 @@ namespace QuabeNix.ZALVOTOInventory.Collections
                 QueryIds<ComputerId>("select p.ComputerId " + OutdatedPairs + " and c.CollectionId = @0 and (@1 is null or p.ComputerId = @1) order by p.ComputerId", collectionId, computerId)).ToList();
 
         /// <summary>
-        /// The oldest refresh row, key first, or null. Rows whose pairs are all current are
-        /// dropped first: the membership thread would keep them forever.
+        /// The oldest refresh row, key first, or null. A row that names a collection whose pairs
+        /// are all current (or that is gone) is dropped first: the membership thread finds nothing
+        /// to update for it and would keep it, and every row behind it, forever.
         /// </summary>
         public IDataRow GetCollectionComputersRefresh()
         {
             using (var connection = DatabaseManager.Current.Connect())
             {
-                connection.Execute("delete from CollectionComputersRefresh where not exists (select * from Collections c join Computers p left join CollectionComputers cc on cc.CollectionId = c.CollectionId and cc.ComputerId = p.ComputerId " +
-                    "where CollectionComputersRefresh.Timestamp > coalesce(cc.Timestamp, 0) and CollectionComputersRefresh.CollectionId in (0, c.CollectionId) and CollectionComputersRefresh.ComputerId in (0, p.ComputerId))");
+                connection.Execute("delete from CollectionComputersRefresh where CollectionId <> 0 and not exists (select * from Collections c join Computers p " +
+                    "left join CollectionComputers cc on cc.CollectionId = c.CollectionId and cc.ComputerId = p.ComputerId where c.CollectionId = CollectionComputersRefresh.CollectionId " +
+                    "and CollectionComputersRefresh.ComputerId in (0, p.ComputerId) and CollectionComputersRefresh.Timestamp > coalesce(cc.Timestamp, 0))");
                 return connection.Query("select CollectionComputersRefreshId, CollectionId, ComputerId from CollectionComputersRefresh order by CollectionComputersRefreshId limit 1").FirstOrDefault();
             }
         }

@@ -107,6 +107,8 @@ namespace QuabeNix.ZALVOTOInventory.Tests
                 Collection.OpenAll().ToList().ForEach(collection => collection.UpdateMembership());
                 fixture.Execute("delete from CollectionComputersRefresh");
                 Assert.Null(CollectionServer.Current.GetNextIdForMembershipUpdate());
+                fixture.Execute("insert into CollectionComputersRefresh (CollectionId, ComputerId, Timestamp) values (1, 0, 1)");
+                Assert.Null(CollectionDataManager.Current.GetCollectionComputersRefresh());
 
                 string Outdated(long collectionId, long computerId)
                 {
