@@ -236,6 +236,12 @@ namespace QuabeNix.ZALVOTOInventory
 			Error error = Error.Empty;
 			try
 			{
+				// A failure to get the credentials is recorded as this computer's error.
+				if (Credentials == null && Exception != null)
+				{
+					throw Exception;
+				}
+
 				// External agents cannot run remote commands; the exception is recorded as this
 				// computer's error.
 				if (AgentDataManager.Current.GetAgentStatus(ComputerId) == AgentStatus.External)
