@@ -90,6 +90,7 @@ namespace QuabeNix.Runner
     {
         private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
         private readonly List<StepStatus> _steps = new List<StepStatus>();
+        private readonly ManualResetEventSlim _runningPolled = new ManualResetEventSlim(false);
         private RunnerStage _stage = RunnerStage.Starting;
 
         internal LocalRunner(RunnerConfig config)
@@ -120,6 +121,10 @@ namespace QuabeNix.Runner
         {
             lock (_steps)
             {
+                if (_stage == RunnerStage.Running)
+                {
+                    _runningPolled.Set();
+                }
                 return new RunnerStatus(_stage, _steps, Error);
             }
         }
@@ -182,6 +187,9 @@ namespace QuabeNix.Runner
             if (command.StartsWith("ZALVOTOInventoryScanner.exe", StringComparison.OrdinalIgnoreCase))
             {
                 LocalMachine.PlayScanner(ExecPath);
+                // Like a real scan it takes a while: it runs until its status has been polled
+                // while running, at most ten seconds.
+                _runningPolled.Wait(TimeSpan.FromSeconds(10), CancellationToken);
             }
             SetStage(RunnerStage.Saving);
             step.Verify(this, new StepOutput(0, string.Empty));
@@ -208,6 +216,7 @@ namespace QuabeNix.Runner
             {
             }
             _cancellation.Dispose();
+            _runningPolled.Dispose();
         }
 
         private sealed class StepOutput : IStepStatus

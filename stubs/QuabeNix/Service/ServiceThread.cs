@@ -65,7 +65,8 @@ namespace QuabeNix.Service
             {
                 Running.Add(this);
             }
-            _thread = new Thread(Loop) { IsBackground = true, Name = Name };
+            // Unnamed: a worker may name its own thread, and a thread's name can be set only once.
+            _thread = new Thread(Loop) { IsBackground = true };
             _thread.Start();
             Log.Current.Info("Started thread " + Name);
         }

@@ -29,10 +29,11 @@ namespace QuabeNix.Data.SQLite
         private SqliteConnection(string fileName)
         {
             _fileName = fileName;
-            _connection = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + fileName + ";Version=3;Default Timeout=60");
+            // Mono's Open sets the journal mode named here (its default is Delete, which would
+            // switch the database out of WAL on every open).
+            _connection = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + fileName + ";Version=3;Default Timeout=60;Journal Mode=WAL");
             _connection.Open();
             Execute("pragma busy_timeout = 60000");
-            Execute("pragma journal_mode = WAL");
         }
 
         internal static SqliteConnection Open(string fileName)
