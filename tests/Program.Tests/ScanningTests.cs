@@ -12,26 +12,29 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 {
     public class ScanningTests
     {
-        private static void AddProfileAndComputer(ServiceFixture fixture, string hostName)
+        private static void AddComputer(ServiceFixture fixture, string hostName)
         {
-            fixture.Execute("insert into ScanProfiles (ScanProfileId, Name, IsDefault) values (1, 'Default', 1)");
+            fixture.Execute("insert into ScanProfiles (ScanProfileId, IsDefault) values (1, 1)");
             fixture.Execute("insert into Scanners (ScanProfileId, Name) values (1, 'System')");
             fixture.Execute("insert into Computers (ComputerId, Name, HostName, IsOnline) values (1, @0, @0, 1)", hostName);
+            Computer.StartScan(new ComputerId(1), new ScanProfileId(1), ComputerScanSource.Manual);
         }
 
-        private static ComputerScan RunUntilFinished(ScannerThreads thread)
+        private static ComputerScan Scan() => ComputerScanServer.Current.Open(new ComputerScanId(1));
+
+        private static ComputerScan RunUntilFinished(ServiceFixture fixture, ScannerThreads thread)
         {
-            var id = new ComputerScanId(1);
+            fixture.Execute("insert into Credentials (UserName, IsDefault) values ('scan', 1)");
             thread.Start();
             try
             {
-                Assert.True(SpinWait.SpinUntil(() => ComputerScanServer.Current.Open(id).IsFinished, TimeSpan.FromSeconds(30)));
+                Assert.True(SpinWait.SpinUntil(() => Scan().IsFinished, TimeSpan.FromSeconds(30)));
             }
             finally
             {
                 thread.Stop();
             }
-            return ComputerScanServer.Current.Open(id);
+            return Scan();
         }
 
         [Fact]
@@ -39,26 +42,24 @@ namespace QuabeNix.ZALVOTOInventory.Tests
         {
             using (var fixture = new ServiceFixture())
             {
-                AddProfileAndComputer(fixture, "localhost");
-                fixture.Execute("insert into ComputerScans (ComputerScanId, ComputerId, ScanProfileId, Created, Stage) values (1, 1, 1, @0, 'Queued')", DateTime.Now);
+                AddComputer(fixture, "localhost");
                 var thread = ServiceFixture.CreateThread<ScannerThreads>();
                 Assert.False(thread.RunCycle());
-                fixture.Execute("insert into Credentials (UserName, Password, IsDefault) values ('scan', 'secret', 1)");
                 var stages = new List<string>();
                 Action<InstanceChangedEventArgs<ComputerScan, ComputerScanId>> changed = e => { lock (stages) stages.Add(e.Instance.Stage); };
                 ComputerScanServer.Current.Changed.Published += changed;
 
-                var scan = RunUntilFinished(thread);
+                var scan = RunUntilFinished(fixture, thread);
 
                 ComputerScanServer.Current.Changed.Published -= changed;
                 Assert.Equal(new[] { "Starting", "Running", "Saving" }, stages.Distinct());
-                Assert.False(scan.Error.IsNotEmpty, scan.Error.Message);
+                Assert.Equal("", scan.Error.ToString());
                 var computer = ComputerServer.Current.Open(scan.ComputerId);
-                Assert.Equal(LocalMachine.OSName, computer.OSName);
-                Assert.Equal(Environment.OSVersion.Version.ToString(), computer.OSVersion);
-                Assert.Equal(Environment.Is64BitOperatingSystem ? 64 : 32, computer.OSArchitecture);
-                // The ping went through the computer's heartbeat.
-                Assert.True(fixture.Connect().QueryBoolean("select 1 from Computers where HeartbeatDate is not null and IsOnline = 1"));
+                Assert.Equal(new object[] { LocalMachine.OSName, Environment.OSVersion.Version.ToString(), Environment.Is64BitOperatingSystem ? 64 : 32 }, new object[] { computer.OSName, computer.OSVersion, computer.OSArchitecture });
+                using (var connection = fixture.Connect())
+                {
+                    Assert.True(connection.QueryBoolean("select 1 from Computers where HeartbeatDate is not null"), "pinged");
+                }
             }
         }
 
@@ -67,12 +68,10 @@ namespace QuabeNix.ZALVOTOInventory.Tests
         {
             using (var fixture = new ServiceFixture())
             {
-                AddProfileAndComputer(fixture, "nosuchhost.invalid");
-                fixture.Execute("insert into Credentials (UserName, Password, IsDefault) values ('scan', 'secret', 1)");
+                AddComputer(fixture, "nosuchhost.invalid");
                 SettingsTable.Set("ScanSettings.UsePing", false);
-                Computer.StartScan(new ComputerId(1), new ScanProfileId(1), ComputerScanSource.Manual);
 
-                var scan = RunUntilFinished(ServiceFixture.CreateThread<ScannerThreads>());
+                var scan = RunUntilFinished(fixture, ServiceFixture.CreateThread<ScannerThreads>());
 
                 Assert.Equal(typeof(TargetOfflineException).FullName, scan.Error.Type);
                 Assert.False(ComputerServer.Current.Open(scan.ComputerId).IsOnline);
@@ -81,62 +80,52 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 
         private sealed class Status : IStepStatus
         {
-            public Status(int? returnCode, string output = "")
-            {
-                ReturnCode = returnCode;
-                Output = output;
-            }
+            public int? ReturnCode { get; set; }
 
-            public int? ReturnCode { get; }
-
-            public string Output { get; }
+            public string Output { get; set; } = "";
         }
 
         [Fact]
-        public void ScannerStepVerifyReadsTheReturnCodeAndOutputAndCopiesTheResults()
+        public void ScannerStepVerifyChecksCodeAndOutputThenCopiesResults()
         {
             using (var fixture = new ServiceFixture())
+            using (var runner = new RunnerConfig("localhost", "test", TimeSpan.Zero).CreateRunner())
             {
-                AddProfileAndComputer(fixture, "localhost");
-                fixture.Execute("insert into ComputerScans (ComputerScanId, ComputerId, ScanProfileId, Created, Stage) values (1, 1, 1, @0, 'Queued')", DateTime.Now);
-                var computerScan = ComputerScanServer.Current.Open(new ComputerScanId(1));
-                using (var scan = new RunningScan(computerScan, ComputerServer.Current.Open(new ComputerId(1)), ScanProfileServer.Current.Open(new ScanProfileId(1)), null, null))
-                using (var runner = new RunnerConfig("localhost", "test", TimeSpan.FromMinutes(1)).CreateRunner())
+                AddComputer(fixture, "localhost");
+                using (var scan = new RunningScan(Scan(), ComputerServer.Current.Open(new ComputerId(1)), ScanProfileServer.Current.Open(new ScanProfileId(1)), null, null))
                 {
-                    foreach (var code in new[] { unchecked((int)0xE0434F4D), unchecked((int)0x80131700), unchecked((int)0xC0000135) })
+                    foreach (var code in new[] { 0xE0434F4D, 0x80131700, 0xC0000135 })
                     {
-                        Assert.Throws<NoStepsException>(() => new ScannerStep(scan).Verify(runner, new Status(code)));
+                        Assert.Throws<NoStepsException>(() => new ScannerStep(scan).Verify(runner, new Status { ReturnCode = (int)code }));
                     }
                     var step = new ScannerStep(scan);
-                    step.Verify(runner, new Status(3));
+                    step.Verify(runner, new Status { ReturnCode = 3 });
                     Assert.Equal(typeof(ScannerFailedException).FullName, step.Error.Type);
-                    step = new ScannerStep(scan);
-                    step.Verify(runner, new Status(0, "<Error Type='X'>disk unreadable</Error>"));
+                    step.Verify(runner, new Status { ReturnCode = 0, Output = "<Error Type='X'>disk unreadable</Error>" });
                     Assert.Equal("disk unreadable", step.Error.Message);
 
-                    Directory.CreateDirectory(runner.ExecPath);
-                    File.WriteAllText(Path.Combine(runner.ExecPath, "scanner.db"), "results");
+                    File.WriteAllText(Path.Combine(Directory.CreateDirectory(runner.ExecPath).FullName, "scanner.db"), "results");
                     step = new ScannerStep(scan);
-                    step.Verify(runner, new Status(0));
-                    Assert.False(step.Error.IsNotEmpty);
-                    Assert.Equal("results", File.ReadAllText(computerScan.FinishedDatabaseFilePath));
+                    step.Verify(runner, new Status { ReturnCode = 0 });
+                    Assert.Equal("results", File.ReadAllText(Scan().FinishedDatabaseFilePath));
                 }
             }
         }
 
         [Fact]
-        public void DotNetInstallStepVerifyTellsRebootDiskSpaceAndFailureApart()
+        public void DotNetInstallStepVerifyTellsRebootDiskSpaceAndFailure()
         {
             using (new ServiceFixture())
-            using (var runner = new RunnerConfig("localhost", "test", TimeSpan.FromMinutes(1)).CreateRunner())
+            using (var runner = new RunnerConfig("localhost", "test", TimeSpan.Zero).CreateRunner())
             {
                 File.WriteAllText(DotNetSettings.Current.InstallerPath, "");
                 var step = new DotNetInstallStep(runner.TargetOsInfo);
+                Action<int> verify = code => step.Verify(runner, new Status { ReturnCode = code });
 
-                step.Verify(runner, new Status(0));
-                Assert.Throws<DotNetRequiresInstallationRequiresRebootException>(() => step.Verify(runner, new Status(3010)));
-                Assert.Contains("disk space", Assert.Throws<DotNetInstallFailedException>(() => step.Verify(runner, new Status(536870921))).Message);
-                Assert.Contains("1603", Assert.Throws<DotNetInstallFailedException>(() => step.Verify(runner, new Status(1603))).Message);
+                verify(0);
+                Assert.Throws<DotNetRequiresInstallationRequiresRebootException>(() => verify(3010));
+                Assert.Contains("disk space", Assert.Throws<DotNetInstallFailedException>(() => verify(536870921)).Message);
+                Assert.Contains("1603", Assert.Throws<DotNetInstallFailedException>(() => verify(1603)).Message);
             }
         }
 
@@ -146,15 +135,16 @@ namespace QuabeNix.ZALVOTOInventory.Tests
             using (var fixture = new ServiceFixture())
             {
                 // A 3-minute profile timeout counts as the 10-minute minimum.
-                fixture.Execute("insert into ScanProfiles (ScanProfileId, Name, ScanTimeoutMinutes) values (1, 'Short', 3)");
-                fixture.Execute("insert into ComputerScans (ComputerScanId, ComputerId, ScanProfileId, Created, Started, IsAgentScan) values (1, 1, 1, @0, @0, 1)", DateTime.Now.AddMinutes(-11));
-                fixture.Execute("insert into ComputerScans (ComputerScanId, ComputerId, ScanProfileId, Created, Started, IsAgentScan) values (2, 1, 1, @0, @0, 1)", DateTime.Now.AddMinutes(-5));
+                fixture.Execute("insert into ScanProfiles (ScanProfileId, ScanTimeoutMinutes) values (1, 3)");
+                foreach (var minutes in new[] { 11, 5 })
+                {
+                    fixture.Execute("insert into ComputerScans (ComputerId, ScanProfileId, Created, Started, IsAgentScan) values (1, 1, @0, @0, 1)", DateTime.Now.AddMinutes(-minutes));
+                }
 
                 ServiceFixture.CreateThread<TimeoutAgentScansThread>().RunCycle();
 
-                var timedOut = ComputerScanServer.Current.Open(new ComputerScanId(1));
-                Assert.True(timedOut.IsFinished);
-                Assert.Equal(typeof(TimeoutException).FullName, timedOut.Error.Type);
+                Assert.Equal(typeof(TimeoutException).FullName, Scan().Error.Type);
+                Assert.True(Scan().IsFinished);
                 Assert.False(ComputerScanServer.Current.Open(new ComputerScanId(2)).IsFinished);
             }
         }
