@@ -21,6 +21,7 @@ namespace QuabeNix.ZALVOTOInventory.Tests
         {
             using (var fixture = new ServiceFixture())
             {
+                fixture.Execute("insert into Credentials (UserName, IsDefault) values ('admin', 1)");
                 fixture.Execute("insert into Computers (Name, HostName) values ('pc1', 'localhost'), ('pc2', '127.0.0.1'), ('pc3', 'localhost')");
                 fixture.Execute("insert into Agents (ComputerId, Status) values (3, 'External')");
                 fixture.Execute("insert into RemoteCommands (RemoteCommandId, Command) values (1, 'echo')");
