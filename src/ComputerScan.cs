@@ -98,11 +98,12 @@ namespace QuabeNix.ZALVOTOInventory
             Update("Stage = @1, StagePercent = @2, InstallingDotNet = @3", stage, stagePercent, installingDotNet);
 
         /// <summary>
-        /// The server gave up on the scan: the error is recorded and the abort announced.
+        /// The server gave up on the scan: the error and the end are recorded and the abort
+        /// announced.
         /// </summary>
         public void ServerAbort(Error error)
         {
-            Update("Error = @1, Stage = 'Aborting'", error.EncodeAsString());
+            Update("Error = @1, Stage = 'Aborting', Finished = @2", error.EncodeAsString(), DateTime.Now);
             ComputerScanDataManager.Current.ScanAborted.Publish(this);
         }
 

@@ -4,8 +4,9 @@ using QuabeNix.Data;
 namespace QuabeNix.ZALVOTOInventory
 {
     /// <summary>
-    /// The inventory's tables, created when missing at every start. Dates are stored as sortable
-    /// text, Timestamp columns as UTC FILETIME numbers, and an id of 0 means none.
+    /// The inventory's tables and the default scan profile, created when missing at every start.
+    /// Dates are stored as sortable text, Timestamp columns as UTC FILETIME numbers, and an id of
+    /// 0 means none.
     /// </summary>
     internal sealed class InventorySchema : DatabaseSchema
     {
@@ -20,6 +21,7 @@ namespace QuabeNix.ZALVOTOInventory
                 Created text not null, Started text, Finished text, Stage text, StagePercent integer not null default 0, InstallingDotNet integer not null default 0,
                 PriorityTimestamp text, IsAgentScan integer not null default 0, OverrideInstallDotNet integer not null default 0, Error text, UserName text, IPAddress text)",
             "create table if not exists ScanProfiles (ScanProfileId integer primary key, Name text, IsDefault integer not null default 0, ScanTimeoutMinutes integer, ScheduleTriggers text)",
+            "insert into ScanProfiles (Name, IsDefault) select 'Default', 1 where not exists (select 1 from ScanProfiles where IsDefault)",
             "create table if not exists ScanProfileCollections (ScanProfileId integer not null, CollectionId integer not null)",
             "create table if not exists Scanners (ScannerId integer primary key, ScanProfileId integer not null, Name text not null)",
             @"create table if not exists Collections (CollectionId integer primary key, Name text not null, Path text not null, Type text not null default 'Static',

@@ -386,7 +386,7 @@ namespace QuabeNix.ZALVOTOInventory
 					try
 					{
 						// The discovery is registered before its list is built. If building fails,
-						// it remains in _discoveries without a queue entry.
+						// it is aborted, which removes it from _discoveries again.
 						_discoveries[discovery.Id] = discovery;
 						IPAddress start;
 						uint count;
@@ -419,6 +419,7 @@ namespace QuabeNix.ZALVOTOInventory
 					catch (Exception exception)
 					{
 						Log.Current.Error(InventoryEventIds.NetworkDiscovery.Queue, "NetworkDiscoveryThread: Unable to add new network discovery. {0}".FormatWith(exception.Message));
+						NetworkDiscoveryServer.Current.SetStatus(discovery.Id, DiscoveryStatus.Aborted);
 					}
 				}
 				else

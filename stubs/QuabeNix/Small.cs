@@ -1,6 +1,5 @@
 // Replacement of the maker's QuabeNix framework: the small services the inventory service calls
-// (QA switches, integration, statistics, the collection library web service, console users,
-// variables, PowerShell preferences, version checks, external agents).
+// (QA switches, integration, PowerShell preferences, version checks, external agents).
 using System;
 using System.Collections.Generic;
 using System.IO;

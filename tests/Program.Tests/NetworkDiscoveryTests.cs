@@ -1,5 +1,7 @@
+using System.IO;
 using System.Linq;
 using System.Threading;
+using QuabeNix.Diagnostics;
 using QuabeNix.License;
 using QuabeNix.ZALVOTOInventory.NetworkDiscovery;
 using Xunit;
@@ -9,10 +11,11 @@ namespace QuabeNix.ZALVOTOInventory.Tests
     public class NetworkDiscoveryTests
     {
         [Fact]
-        public void ADiscoveryAddsTheComputersItFindsAndCompletes()
+        public void ADiscoveryAddsTheComputersItFindsAndCompletesAfterOneWhoseRangeCannotBeBuilt()
         {
             using (var fixture = new ServiceFixture())
             {
+                fixture.Execute("insert into NetworkDiscoveries (IPRangeFrom, IPRangeTo) values ('127.0.0.20', '127.0.0.16')");
                 var thread = StartDiscovery(fixture);
                 var heartbeats = ServiceFixture.CreateThread<HeartbeatThread>();
                 try
@@ -25,6 +28,8 @@ namespace QuabeNix.ZALVOTOInventory.Tests
                 }
 
                 Assert.Equal("Completed 4 0 4 4 1", Counts(fixture));
+                Assert.Equal("Aborted", HeartbeatTests.Value(fixture, "select Status from NetworkDiscoveries where NetworkDiscoveryId = 1"));
+                Assert.Single(File.ReadAllLines(Log.FilePath), line => line.Contains("Unable to add new network discovery"));
                 Assert.Equal("127.0.0.2,127.0.0.3,127.0.0.4,localhost", HeartbeatTests.Value(fixture, "select group_concat(Name) from (select Name from Computers where AddedFrom = 'NetworkDiscovery' order by Name)"));
                 Assert.Equal("4", HeartbeatTests.Value(fixture, "select count(*) from ComputerScans where Source = 'NetworkDiscovery' and Stage = 'Queued'"));
             }
@@ -77,7 +82,10 @@ namespace QuabeNix.ZALVOTOInventory.Tests
             return thread;
         }
 
+        /// <summary>
+        /// The counts of the discovery queued last.
+        /// </summary>
         private static string Counts(ServiceFixture fixture) =>
-            HeartbeatTests.Value(fixture, "select Status || ' ' || Total || ' ' || Excluded || ' ' || Completed || ' ' || Found || ' ' || (Finished is not null) from NetworkDiscoveries");
+            HeartbeatTests.Value(fixture, "select Status || ' ' || Total || ' ' || Excluded || ' ' || Completed || ' ' || Found || ' ' || (Finished is not null) from NetworkDiscoveries order by NetworkDiscoveryId desc");
     }
 }

@@ -12,10 +12,11 @@ namespace QuabeNix.ZALVOTOInventory.Tests
 {
     public class ScanningTests
     {
+        /// <summary>
+        /// A computer with a scan queued with the default profile that the schema ships.
+        /// </summary>
         private static void AddComputer(ServiceFixture fixture, string hostName)
         {
-            fixture.Execute("insert into ScanProfiles (ScanProfileId, IsDefault) values (1, 1)");
-            fixture.Execute("insert into Scanners (ScanProfileId, Name) values (1, 'System')");
             fixture.Execute("insert into Computers (ComputerId, Name, HostName, IsOnline) values (1, @0, @0, 1)", hostName);
             Computer.StartScan(new ComputerId(1), new ScanProfileId(1), ComputerScanSource.Manual);
         }
@@ -78,6 +79,34 @@ namespace QuabeNix.ZALVOTOInventory.Tests
             }
         }
 
+        [Fact]
+        public void AScanTheLockedUpTimeoutAbortsIsFinishedWithItsError()
+        {
+            using (var fixture = new ServiceFixture())
+            {
+                AddComputer(fixture, "localhost");
+                // A 6-second limit. The results vanish from the target while the scanner runs, so
+                // the scan thread sits in the step's copy retries past the limit.
+                SettingsTable.Set("PerformanceSettings.ScanTimeoutMinutes", 0);
+                SettingsTable.Set("DotNetSettings.InstallTimeout", TimeSpan.FromSeconds(3));
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    if (SpinWait.SpinUntil(() => Scan().Stage == "Running", 10000))
+                    {
+                        foreach (var file in Directory.GetFiles(Path.Combine(Path.GetTempPath(), "QuabeNix", "Runner"), "scanner.db", SearchOption.AllDirectories))
+                        {
+                            File.Delete(file);
+                        }
+                    }
+                });
+
+                var scan = RunUntilFinished(fixture, ServiceFixture.CreateThread<ScannerThreads>());
+
+                Assert.Equal(typeof(TimeoutException).FullName, scan.Error.Type);
+                Assert.Equal("Aborting", scan.Stage);
+            }
+        }
+
         private sealed class Status : IStepStatus
         {
             public int? ReturnCode { get; set; }
@@ -135,7 +164,7 @@ namespace QuabeNix.ZALVOTOInventory.Tests
             using (var fixture = new ServiceFixture())
             {
                 // A 3-minute profile timeout counts as the 10-minute minimum.
-                fixture.Execute("insert into ScanProfiles (ScanProfileId, ScanTimeoutMinutes) values (1, 3)");
+                fixture.Execute("update ScanProfiles set ScanTimeoutMinutes = 3 where ScanProfileId = 1");
                 foreach (var minutes in new[] { 11, 5 })
                 {
                     fixture.Execute("insert into ComputerScans (ComputerId, ScanProfileId, Created, Started, IsAgentScan) values (1, 1, @0, @0, 1)", DateTime.Now.AddMinutes(-minutes));

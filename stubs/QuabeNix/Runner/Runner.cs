@@ -188,8 +188,11 @@ namespace QuabeNix.Runner
             {
                 LocalMachine.PlayScanner(ExecPath);
                 // Like a real scan it takes a while: it runs until its status has been polled
-                // while running, at most ten seconds.
+                // while running, at most ten seconds, and then outlasts that poll by two seconds,
+                // so the poll's stage is written before the scan's own final one.
                 _runningPolled.Wait(TimeSpan.FromSeconds(10), CancellationToken);
+                CancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(2));
+                CancellationToken.ThrowIfCancellationRequested();
             }
             SetStage(RunnerStage.Saving);
             step.Verify(this, new StepOutput(0, string.Empty));
