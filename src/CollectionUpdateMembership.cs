@@ -54,8 +54,8 @@ namespace QuabeNix.ZALVOTOInventory
         #region Methods
 
         /// <summary>
-        /// Walks every computer once, 5 seconds apart. Only a computer with a membership row whose
-        /// collection no longer exists gets the gap-filling insert; the rest are skipped with one
+        /// Walks every computer once, 5 seconds apart. Only a computer that lacks a membership row
+        /// for an existing collection gets the gap-filling insert; the rest are skipped with one
         /// query.
         /// </summary>
         private async Task AddMissingMemberRecordsAsync()
@@ -67,7 +67,7 @@ namespace QuabeNix.ZALVOTOInventory
                 {
                     using (var connection = DatabaseManager.Current.Connect())
                     {
-                        if (connection.QueryBoolean("select 1 where exists (select * from CollectionComputers left join Collections using (CollectionId) where ComputerId = @0 and Collections.CollectionId is null)", (object) computerId))
+                        if (connection.QueryBoolean("select 1 where exists (select * from Collections left join CollectionComputers on CollectionComputers.CollectionId = Collections.CollectionId and ComputerId = @0 where CollectionComputers.CollectionId is null)", (object) computerId))
                         {
                             using (var transaction = connection.BeginTransaction(commitWhenDisposed: true))
                             {
@@ -223,9 +223,9 @@ namespace QuabeNix.ZALVOTOInventory
         private DateTime LastCollectionCacheRefresh = default(DateTime);
 
         /// <summary>
-        /// Returns true only if every computer needing an update was handled. False when nothing
-        /// was pending, the collection could not be opened, the time budget ran out or an error was
-        /// logged; callers stop their loop on false.
+        /// Returns true if every computer needing an update was handled, also when nothing was
+        /// pending. False when the collection could not be opened, the time budget ran out or an
+        /// error was logged; callers stop their loop on false.
         /// </summary>
         private bool UpdateMembership([NotNull] CollectionId collectionId, ComputerId computerId)
         {
@@ -235,7 +235,7 @@ namespace QuabeNix.ZALVOTOInventory
                 // A null computer id becomes an empty array, which asks for all computers of the
                 // collection that need an update.
                 var needsUpdate = CollectionDataManager.Current.GetComputersNeedingMembershipUpdate(collectionId, computerId != null ? new[] { computerId } : new ComputerId[0]).AsList();
-                if (needsUpdate.IsEmpty()) return false;
+                if (needsUpdate.IsEmpty()) return true;
 
                 StoppingToken.TryThrowIfCancellationRequested();
                 var collection = GetCollection(collectionId);

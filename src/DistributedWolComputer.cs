@@ -44,7 +44,7 @@ namespace QuabeNix.ZALVOTOInventory
 
         private DateTime Created { get; }
 
-        public bool IsFinished => _wakeStep?.IsFinished ?? false;
+        public bool IsFinished => _started == null || _wakeStep?.IsFinished == true;
 
         private DateTime Modified { get; set; }
 
@@ -145,8 +145,8 @@ namespace QuabeNix.ZALVOTOInventory
                 var xmlFile = QuabeNix.TempFolder.User.Process.GetTempFileName(true);
                 var xmlDocument = new XDocument(data);
                 xmlDocument.Save(xmlFile.FullName);
-                // If the step cannot be created or started, _started stays null, so RunnerTime
-                // stays 0 and the timeout never removes this entry.
+                // If the step cannot be created or started, _started stays null, so the batch
+                // counts as finished and is disposed at the next run.
                 try
                 {
                     _wakeStep = new WakeStep(xmlFile, RemoteComputer);

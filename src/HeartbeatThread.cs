@@ -206,7 +206,7 @@ namespace QuabeNix.ZALVOTOInventory
                 {
                     try
                     {
-                        heartbeat.PingAsync(default(System.Threading.CancellationToken));
+                        heartbeat.PingAsync(default(System.Threading.CancellationToken)).Wait();
                         heartbeat.Update();
                     }
                     finally

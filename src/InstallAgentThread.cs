@@ -158,6 +158,10 @@ namespace QuabeNix.ZALVOTOInventory
 								runner.Process();
 								cancellationToken.ThrowIfCancellationRequested();
 								runner.Error.Rethrow();
+
+								// Only an uninstall that ran without error marks the agent uninstalled.
+								if (step.InstallerState == AgentInstallerState.Uninstalling)
+									AgentDataManager.Current.SetUninstalled(agent);
 							}
 						}
 					}
@@ -175,9 +179,6 @@ namespace QuabeNix.ZALVOTOInventory
 
 					// Clears the published in-progress state whether the run succeeded or failed.
 					AgentServer.PublishAgentInstallAction(step.ComputerId, AgentInstallerState.None);
-
-					if (step.InstallerState == AgentInstallerState.Uninstalling)
-						AgentDataManager.Current.SetUninstalled(agent);
 				}
 			}
 			catch (OperationCanceledException e)

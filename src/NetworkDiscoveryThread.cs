@@ -61,8 +61,9 @@ namespace QuabeNix.ZALVOTOInventory
 				return;
 			// The list is copied with AsList before deleting, because NetworkDiscoveryDeleted
 			// removes entries from _discoveries.
-			foreach (NetworkDiscovery.NetworkDiscovery item in _discoveries.Values.Where(item => item.Status.IsOneOf(DiscoveryStatus.Completed, DiscoveryStatus.Aborted)).AsList())
-				NetworkDiscoveryDeleted(item.Id);
+			lock (_ipAddressLock)
+				foreach (NetworkDiscovery.NetworkDiscovery item in _discoveries.Values.Where(item => item.Status.IsOneOf(DiscoveryStatus.Completed, DiscoveryStatus.Aborted)).AsList())
+					NetworkDiscoveryDeleted(item.Id);
 
 			if (_discoveries.Count == 0)
 			{
@@ -212,11 +213,11 @@ namespace QuabeNix.ZALVOTOInventory
 
 		private void NetworkDiscoveryDeleted(NetworkDiscoveryId id)
 		{
-			if (_discoveries.ContainsKey(id))
-				_discoveries.Remove(id);
-
 			lock (_ipAddressLock)
 			{
+				if (_discoveries.ContainsKey(id))
+					_discoveries.Remove(id);
+
 				_runningList.RemoveWhere(item => item.NetworkDiscoveryId == id);
 				_smbAuthQueue.RemoveWhere(item => item.NetworkDiscoveryId == id);
 				// Running SMB logins are cancelled before they are removed, so no result arrives
@@ -387,7 +388,8 @@ namespace QuabeNix.ZALVOTOInventory
 					{
 						// The discovery is registered before its list is built. If building fails,
 						// it is aborted, which removes it from _discoveries again.
-						_discoveries[discovery.Id] = discovery;
+						lock (_ipAddressLock)
+							_discoveries[discovery.Id] = discovery;
 						IPAddress start;
 						uint count;
 						if (discovery.UseSubnet)

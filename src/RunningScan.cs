@@ -380,7 +380,8 @@ internal sealed class RunningScan : RunningScanBase, Computers.IWakeOnLan
     /// <summary>
     /// Runs a separate runner that installs the runtime as SYSTEM with WMI. The scan runner is put
     /// back afterwards, so RunScanner can run again. A failure in Process marks the computer as
-    /// requiring the runtime, and that runner is not disposed on this path.
+    /// requiring the runtime and disposes the scan runner; the install runner is disposed with the
+    /// scan.
     /// </summary>
     private void InstallDotNet()
     {
@@ -402,6 +403,7 @@ internal sealed class RunningScan : RunningScanBase, Computers.IWakeOnLan
         catch (Exception)
         {
             Computer.SetRequiresDotNet(Computer.Id);
+            oldRunner?.Dispose();
             throw;
         }
         finally
@@ -618,8 +620,8 @@ internal sealed class RunningScan : RunningScanBase, Computers.IWakeOnLan
     }
 
     /// <summary>
-    /// Each call replaces Runner with a new runner and clears the last step text. The start
-    /// database has to be written before Process, so the scanner can read it.
+    /// Each call disposes Runner, replaces it with a new runner and clears the last step text.
+    /// The start database has to be written before Process, so the scanner can read it.
     /// </summary>
     [NotNull]
     private ScannerStep RunScanner()
@@ -636,6 +638,7 @@ internal sealed class RunningScan : RunningScanBase, Computers.IWakeOnLan
         runnerConfig.Authentication.UseImpersonation = SystemSettings.NetworkSettings.Current.UseImpersonationWithRunner;
         var step = new ScannerStep(this);
         runnerConfig.Steps.Add(step);
+        Runner?.Dispose();
         Runner = runnerConfig.CreateRunner();
         _scannerStep = string.Empty;
 

@@ -233,11 +233,11 @@ namespace QuabeNix.ZALVOTOInventory
 				}
 				scan.LogStarted();
 
-				var sql = @"select 1 from ComputerScans where ComputerId = @0 and Finished is null";
-				var hasActiveScans = connection.QueryBoolean(sql, computer.Id);
+				var sql = @"select 1 from ComputerScans where ComputerId = @0 and Finished is null and ComputerScanId <> @1";
+				var hasActiveScans = connection.QueryBoolean(sql, computer.Id, computerScanId);
 
-				// The computer's current scan id is set only when no unfinished scan exists for
-				// it.
+				// The computer's current scan id is set only when no other unfinished scan exists
+				// for it.
 				if (!hasActiveScans)
 				{
 					ComputerDataManager.Current.SetComputerScanId(computer.Id, computerScanId);

@@ -187,7 +187,7 @@ namespace QuabeNix.ZALVOTOInventory
             using (var connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
             {
                 Console.WriteLine("Cleaning memberships");
-                connection.Execute(@"update collectioncomputers set ismember = 0, timestamp = 0 where ismember != 0 and timestamp != 0");
+                connection.Execute(@"update collectioncomputers set ismember = 0, timestamp = 0 where ismember != 0 or timestamp != 0");
             }
 
             // Only dynamic collections are updated, in case-insensitive path order.
@@ -204,7 +204,7 @@ namespace QuabeNix.ZALVOTOInventory
             for (var index = 0; index < collections.Length; index++)
             {
                 var item = collections[index];
-                Console.WriteLine($"Updating {index:#,##0} of {collections.Length:#,##0} - {item.Path}");
+                Console.WriteLine($"Updating {index + 1:#,##0} of {collections.Length:#,##0} - {item.Path}");
                 var time = Stopwatch.StartNew();
                 item.UpdateMembership();
                 time.Stop();

@@ -217,8 +217,7 @@ namespace QuabeNix.ZALVOTOInventory.Collections
 
         /// <summary>
         /// The oldest refresh row, key first, or null. A row that names a collection whose pairs
-        /// are all current (or that is gone) is dropped first: the membership thread finds nothing
-        /// to update for it and would keep it, and every row behind it, forever.
+        /// are all current (or that is gone) is dropped first, as there is nothing to update for it.
         /// </summary>
         public IDataRow GetCollectionComputersRefresh()
         {

@@ -206,9 +206,8 @@ namespace QuabeNix.ZALVOTOInventory.NetworkDiscovery
         public string ActualHostName { get; private set; }
 
         /// <summary>
-        /// Works before it returns, as the heartbeat thread does not await it. A pre-ping only
-        /// pings; a full heartbeat also looks the name up and checks the inventory for the address
-        /// or name.
+        /// Works before it returns. A pre-ping only pings; a full heartbeat also looks the name up
+        /// and checks the inventory for the address or name.
         /// </summary>
         public override Task<bool> PingAsync(CancellationToken cancellationToken)
         {

@@ -47,7 +47,7 @@ namespace QuabeNix.ZALVOTOInventory.Tests
             {
                 Assert.Equal(new[] { "1 Uninstalling ", "1 None ", "1 None FileNotFoundException" }, Install(fixture, AgentInstallerState.Uninstalling, new byte[] { 1 }));
                 Assert.Equal(new[] { "AgentUninstallRequest", "AgentUninstallAbort" }, RemoteCommandTests.Values(fixture, "select Message from AgentMessages"));
-                Assert.Equal(new[] { "1" }, RemoteCommandTests.Values(fixture, "select IsUninstalled from Agents"));
+                Assert.Equal(new[] { "0" }, RemoteCommandTests.Values(fixture, "select IsUninstalled from Agents"));
             }
         }
 

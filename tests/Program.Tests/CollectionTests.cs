@@ -128,6 +128,25 @@ namespace QuabeNix.ZALVOTOInventory.Tests
         }
 
         [Fact]
+        public void AComputerLackingAMembershipRowGetsOneAtStart()
+        {
+            using (var fixture = new ServiceFixture())
+            {
+                AddComputer("pc1");
+                CollectionDataManager.Current.Save(null, "Static", "A", "A");
+                fixture.Execute("delete from CollectionComputersRefresh");
+
+                Assert.True(RunMembership(() => { }, () =>
+                {
+                    using (var connection = fixture.Connect())
+                    {
+                        return connection.QueryBoolean("select 1 from CollectionComputers where CollectionId = 1 and ComputerId = 1");
+                    }
+                }));
+            }
+        }
+
+        [Fact]
         public void FilterOnAMissingColumnIsRefused()
         {
             using (var fixture = new ServiceFixture())

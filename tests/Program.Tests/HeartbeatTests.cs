@@ -129,6 +129,10 @@ namespace QuabeNix.ZALVOTOInventory.Tests
                 batch.AddComputerId(new ComputerServer.DistributedWakeArgs(new ComputerId(1), null));
 
                 Assert.True(batch.ReadyToProcess());
+
+                // The computer has no host name, so the wake request can't be built.
+                batch.RunDistributedWake();
+                Assert.True(batch.IsFinished);
             }
         }
 

@@ -60,6 +60,7 @@ namespace QuabeNix.ZALVOTOInventory.Tests
                 using (var connection = fixture.Connect())
                 {
                     Assert.True(connection.QueryBoolean("select 1 from Computers where HeartbeatDate is not null"), "pinged");
+                    Assert.True(connection.QueryBoolean("select 1 from Computers where ComputerScanId = 1"), "current scan");
                 }
             }
         }
