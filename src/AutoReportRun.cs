@@ -42,9 +42,9 @@ namespace QuabeNix.ZALVOTOInventory
 					{
 						// Type name built from nameof parts, so it is loaded from the console
 						// executable by full name.
-						var assembly = $"{nameof(QuabeNix)}.{nameof(ZALVOTOInventory)}.{nameof(Reports)}.{nameof(AutoReportService)}";
+						var typeName = $"{nameof(QuabeNix)}.{nameof(ZALVOTOInventory)}.{nameof(Reports)}.{nameof(AutoReportService)}";
 						var assemblyFile = Program.Info.ConsoleExecutable;
-						if (!File.Exists(assemblyFile)) throw new InvalidOperationException($"Cannot load {assembly}, console executable missing");
+						if (!File.Exists(assemblyFile)) throw new InvalidOperationException($"Cannot load {typeName}, console executable missing");
 
 						var appSetup = new AppDomainSetup
 						{
@@ -60,7 +60,7 @@ namespace QuabeNix.ZALVOTOInventory
 						try
 						{
 							StoppingToken.TryThrowIfCancellationRequested();
-							_autoReportService = (IAutoReportServiceBase) _autoReportServiceDomain.CreateInstanceFromAndUnwrap(assemblyFile, assembly);
+							_autoReportService = (IAutoReportServiceBase) _autoReportServiceDomain.CreateInstanceFromAndUnwrap(assemblyFile, typeName);
 						}
 						catch (Exception)
 						{

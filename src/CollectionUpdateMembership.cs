@@ -290,13 +290,13 @@ namespace QuabeNix.ZALVOTOInventory
             do
             {
                 StoppingToken.TryThrowIfCancellationRequested();
-                var property = CollectionDataManager.Current.GetCollectionComputersRefresh();
-                if (property == null) break;
+                var refreshRow = CollectionDataManager.Current.GetCollectionComputersRefresh();
+                if (refreshRow == null) break;
 
                 // A refresh row names a collection, a computer or both. With a collection set,
                 // only that collection is refreshed, narrowed to the computer when one is given.
-                var collectionId = property["CollectionId"].AsRowId<CollectionId>();
-                var computerId = property["ComputerId"].AsRowId<ComputerId>();
+                var collectionId = refreshRow["CollectionId"].AsRowId<CollectionId>();
+                var computerId = refreshRow["ComputerId"].AsRowId<ComputerId>();
                 if (collectionId != null)
                 {
                     StoppingToken.TryThrowIfCancellationRequested();
@@ -317,7 +317,7 @@ namespace QuabeNix.ZALVOTOInventory
                 StoppingToken.TryThrowIfCancellationRequested();
                 // Removed only after the work succeeded. The first column of the row is passed as
                 // the row's key.
-                CollectionDataManager.Current.DeleteCollectionComputersRefresh(property.Reflect()[0].AsLong());
+                CollectionDataManager.Current.DeleteCollectionComputersRefresh(refreshRow.Reflect()[0].AsLong());
             } while (!FinishExecute);
         }
 

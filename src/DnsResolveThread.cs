@@ -24,13 +24,13 @@ namespace QuabeNix.ZALVOTOInventory
                 return;
             }
 
-            using (var sql = DatabaseManager.Current.Connect())
+            using (var connection = DatabaseManager.Current.Connect())
             {
                 // The condition IPAddress = Name selects only rows that were stored by address and
                 // never named.
-                var updateQuery = @"select ComputerId, IPAddress from computers where IPAddress = Name";
+                var query = @"select ComputerId, IPAddress from computers where IPAddress = Name";
 
-                foreach (var row in sql.Query(updateQuery))
+                foreach (var row in connection.Query(query))
                 {
                     var id = row["ComputerId"].AsRowId<ComputerId>();
                     var ipAddress = row["IPAddress"].AsString().AsIpAddress();
@@ -43,7 +43,7 @@ namespace QuabeNix.ZALVOTOInventory
                         // Example: for "pc1.corp.local" the short name "pc1" is stored in Name and
                         // the full name in Hostname.
                         var name = lookup.HostName.SubstringBefore('.');
-                        sql.Execute("update Computers set Name = @1, Hostname = @2 where ComputerId = @0",
+                        connection.Execute("update Computers set Name = @1, Hostname = @2 where ComputerId = @0",
                             id, name, lookup.HostName);
                     }
                 }

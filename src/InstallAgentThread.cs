@@ -76,8 +76,8 @@ namespace QuabeNix.ZALVOTOInventory
 
 				// Blocks until any task finishes and removes it; Install catches its own
 				// exceptions, so a completed task frees its slot without faulting this loop.
-				var @do = Task.WhenAny(inProgress).Result;
-				inProgress.Remove(@do);
+				var completed = Task.WhenAny(inProgress).Result;
+				inProgress.Remove(completed);
 			}
 		}
 
@@ -94,8 +94,8 @@ namespace QuabeNix.ZALVOTOInventory
 				cancellationToken.TryThrowIfCancellationRequested();
 				if (agent == null) return;
 
-				var config = ComputerServer.Current.Open(step.ComputerId);
-				if (config == null) return;
+				var computer = ComputerServer.Current.Open(step.ComputerId);
+				if (computer == null) return;
 
 				try
 				{
@@ -125,10 +125,10 @@ namespace QuabeNix.ZALVOTOInventory
 						AgentServer.GetConfigFile(step.ComputerId).Save(tempFile.FullName);
 						cancellationToken.TryThrowIfCancellationRequested();
 
-						var credentials = ComputerServer.Current.GetActualCredentials(config);
+						var credentials = ComputerServer.Current.GetActualCredentials(computer);
 						cancellationToken.TryThrowIfCancellationRequested();
 
-						var computerName = TargetNames.Lookup(config.HostName).HostName;
+						var computerName = TargetNames.Lookup(computer.HostName).HostName;
 						cancellationToken.TryThrowIfCancellationRequested();
 
 						var runnerConfig = new RunnerConfig(computerName, nameof(InstallAgentStep), timeout);

@@ -65,11 +65,11 @@ namespace QuabeNix.ZALVOTOInventory
 
 					// Reuses the command's own credentials when a computer's scan user has the
 					// same id, so they are opened only once.
-					var lapsUsers = new Dictionary<CredentialsId, Credentials>();
+					var openedCredentials = new Dictionary<CredentialsId, Credentials>();
 
 					if (remoteCommand.CredentialsId != null)
 					{
-						lapsUsers[remoteCommand.CredentialsId] = credentials;
+						openedCredentials[remoteCommand.CredentialsId] = credentials;
 					}
 
 					foreach (RemoteCommandComputer remoteCommandComputer in RemoteCommandComputerServer.Current.OpenAllRemoteCommand(remoteCommandId))
@@ -82,9 +82,9 @@ namespace QuabeNix.ZALVOTOInventory
 							Credentials loginCredentials = credentials;
 							if (loginCredentials == null && computer.ScanUserId != null)
 							{
-								if (lapsUsers.ContainsKey(computer.ScanUserId))
+								if (openedCredentials.ContainsKey(computer.ScanUserId))
 								{
-									loginCredentials = lapsUsers[computer.ScanUserId];
+									loginCredentials = openedCredentials[computer.ScanUserId];
 								}
 								else
 								{
@@ -98,7 +98,7 @@ namespace QuabeNix.ZALVOTOInventory
 
 							// Failing to get LAPS credentials does not drop the computer; the
 							// exception goes into the step so its result can be recorded.
-							Exception wmiException = null;
+							Exception credentialsException = null;
 							Credentials actualCredentials = null;
 							try
 							{
@@ -106,9 +106,9 @@ namespace QuabeNix.ZALVOTOInventory
 							}
 							catch (Exception exception)
 							{
-								wmiException = exception;
+								credentialsException = exception;
 							}
-							var step = new RemoteCommandStep(remoteCommand, remoteCommandComputer, computer, actualCredentials, wmiException);
+							var step = new RemoteCommandStep(remoteCommand, remoteCommandComputer, computer, actualCredentials, credentialsException);
 							_queuedSteps.Enqueue(step);
 						}
 					}

@@ -23,7 +23,7 @@ namespace QuabeNix.ZALVOTOInventory
 		/// </summary>
 		private static readonly TimeSpan WakeTimeout = TimeSpan.FromMinutes(5);
 		private const string UserPsFile = "command.ps1";
-		private const string CommmandFile = "command.cmd";
+		private const string CommandFile = "command.cmd";
 
 		[LocalizationRequired(false)]
 		private const string ScriptFile = "script.cmd";
@@ -151,7 +151,7 @@ namespace QuabeNix.ZALVOTOInventory
 			switch (Command.Mode)
 			{
 				case RemoteCommandMode.CommandPrompt:
-					target.AddFileToPush(commandFile, CommmandFile);
+					target.AddFileToPush(commandFile, CommandFile);
 					command += " @command.cmd";
 					break;
 				case RemoteCommandMode.PowerShell:

@@ -199,7 +199,7 @@ namespace QuabeNix.ZALVOTOInventory
             var collectionById = collections.ToDictionary(item => item.Id);
 
             var elapsedCollections = new Dictionary<CollectionId, TimeSpan>();
-            var remainingTime = TimeSpan.Zero;
+            var totalElapsed = TimeSpan.Zero;
 
             for (var index = 0; index < collections.Length; index++)
             {
@@ -210,9 +210,9 @@ namespace QuabeNix.ZALVOTOInventory
                 time.Stop();
 
                 // Running sum of all update times so far.
-                remainingTime += time.Elapsed;
+                totalElapsed += time.Elapsed;
 
-                Console.WriteLine($"\t{time.Elapsed} of {remainingTime}");
+                Console.WriteLine($"\t{time.Elapsed} of {totalElapsed}");
 
                 elapsedCollections[item.Id] = time.Elapsed;
             }
@@ -232,7 +232,7 @@ namespace QuabeNix.ZALVOTOInventory
                 Console.WriteLine($"{item.Value} - {item.Key} {collectionById[item.Key].Path}");
             }
 
-            Console.WriteLine(remainingTime);
+            Console.WriteLine(totalElapsed);
         }
     }
 }

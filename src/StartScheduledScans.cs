@@ -71,14 +71,14 @@ namespace QuabeNix.ZALVOTOInventory
                     }
                     else
                     {
-                        var scanAgeTriggerSet = scanProfile.ScheduleTriggers.Items.OfType<ScanAgeTrigger>().FirstOrDefault(item => item.IsEnabled);
+                        var scanAgeTrigger = scanProfile.ScheduleTriggers.Items.OfType<ScanAgeTrigger>().FirstOrDefault(item => item.IsEnabled);
                         var heartbeatTrigger = scanProfile.ScheduleTriggers.Items.OfType<HeartbeatTrigger>().FirstOrDefault(item => item.IsEnabled);
 
-                        if (scanAgeTriggerSet != null && DateTime.Now >= scanAgeTriggerSet.StartDateTime)
+                        if (scanAgeTrigger != null && DateTime.Now >= scanAgeTrigger.StartDateTime)
                         {
-                            if (scanAgeTriggerSet.EndDateTimeIsEnabled == false || DateTime.Now < scanAgeTriggerSet.EndDateTime)
+                            if (scanAgeTrigger.EndDateTimeIsEnabled == false || DateTime.Now < scanAgeTrigger.EndDateTime)
                             {
-                                computerIds.AddRange(scanAgeTriggerSet.GetPendingComputerIds(scanProfile.Id, _lastScheduleRun, nowMark));
+                                computerIds.AddRange(scanAgeTrigger.GetPendingComputerIds(scanProfile.Id, _lastScheduleRun, nowMark));
                             }
                         }
                         if (heartbeatTrigger != null && heartbeatTrigger.IsEnabled && nowMark > heartbeatTrigger.StartDateTime)

@@ -22,7 +22,7 @@ namespace QuabeNix.ZALVOTOInventory
 		{
 			ZALVOTODeploySettings.Current.Init();
 			ProductLicense.Current.PropertyChanged.Published += LicenseChanged;
-			ComputerServer.Current.Inserted.Published += CompurterInserted;
+			ComputerServer.Current.Inserted.Published += ComputerInserted;
 
 			// Queues every computer at construction, so the first run refreshes them all.
 			RefreshAll();
@@ -41,7 +41,7 @@ namespace QuabeNix.ZALVOTOInventory
 			return ProductLicense.Current.IsEnterpriseMode && ZALVOTODeployInstallation.Current.IsEnterpriseMode;
 		}
 
-		private void CompurterInserted(Computer computer)
+		private void ComputerInserted(Computer computer)
 		{
 			Enqueue(computer.Id);
 		}
@@ -49,10 +49,10 @@ namespace QuabeNix.ZALVOTOInventory
 		private bool Enqueue(string computer)
 		{
 			// The name lookup is tried first; the host name is only tried when it finds nothing.
-			var c = ComputerServer.Current.GetIdForName(computer) ?? ComputerServer.Current.GetIdForHostName(computer);
-			if (c != null)
+			var computerId = ComputerServer.Current.GetIdForName(computer) ?? ComputerServer.Current.GetIdForHostName(computer);
+			if (computerId != null)
 			{
-				Enqueue(c);
+				Enqueue(computerId);
 				return true;
 			}
 			return false;
