@@ -67,14 +67,14 @@ namespace QuabeNix.ZALVOTOInventory
                 {
                     using (var connection = DatabaseManager.Current.Connect())
                     {
-                        if (connection.QueryBoolean("select 1 where exists (select * from Collections left join CollectionComputers on CollectionComputers.CollectionId = Collections.CollectionId and ComputerId = @0 where CollectionComputers.CollectionId is null)", (object) computerId))
+                        if (connection.QueryBoolean("select 1 where exists (select * from Collections left join CollectionComputers on CollectionComputers.CollectionId = Collections.CollectionId and ComputerId = @0 where CollectionComputers.CollectionId is null)", computerId))
                         {
                             using (var transaction = connection.BeginTransaction(commitWhenDisposed: true))
                             {
                                 // Read inside the transaction so the list of collections and the
                                 // member rows come from the same point in time as the insert.
                                 var collectionIds = connection.QueryIds<CollectionId>("select CollectionId from Collections").AsList();
-                                var memberIds = connection.QueryIds<CollectionId>("select CollectionId from CollectionComputers where ComputerId = @0", (object)computerId).AsList();
+                                var memberIds = connection.QueryIds<CollectionId>("select CollectionId from CollectionComputers where ComputerId = @0", computerId).AsList();
 
                                 var membershipToAdd = collectionIds.Except(memberIds).AsList();
                                 if (membershipToAdd.IsNotEmpty())
@@ -83,7 +83,7 @@ namespace QuabeNix.ZALVOTOInventory
                                     // than from user text. Each new row starts with the two
                                     // trailing columns set to zero.
                                     string sql = "insert into CollectionComputers select CollectionId, @0, 0, 0 from Collections where CollectionId in (" + membershipToAdd.JoinWith(",") + ")";
-                                    connection.Execute(sql, (object)computerId);
+                                    connection.Execute(sql, computerId);
                                 }
                                 transaction.Commit();
                             }

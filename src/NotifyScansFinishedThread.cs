@@ -38,8 +38,7 @@ namespace QuabeNix.ZALVOTOInventory
 				// A dequeued scan whose computer no longer opens is dropped and never retried, and
 				// any exception drops the whole batch already dequeued.
 				var transferList = new TransferList();
-				ComputerScan scan;
-				while (PendingNotifications.TryDequeue(out scan))
+				while (PendingNotifications.TryDequeue(out var scan))
 				{
 					var computer = ComputerDataManager.Current.Open(scan.ComputerId);
 					if (computer != null)

@@ -295,7 +295,7 @@ namespace QuabeNix.ZALVOTOInventory
 
 		public void Dispose()
 		{
-			((IDisposable)_runner)?.Dispose();
+			_runner?.Dispose();
 			_runner = null;
 		}
 	}

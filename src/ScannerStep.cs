@@ -120,7 +120,7 @@ namespace QuabeNix.ZALVOTOInventory
 
             // These three return codes are checked outside the try below, so the exception reaches
             // the caller instead of being stored in Error.
-            if (output.ReturnCode.IsOneOf((int?)unchecked((int)0xE0434F4D), (int?)unchecked((int)0x80131700), (int?)unchecked((int)0xC0000135)))
+            if (output.ReturnCode.IsOneOf(unchecked((int)0xE0434F4D), unchecked((int)0x80131700), unchecked((int)0xC0000135)))
             {
                 throw new NoStepsException { Data = { ["Output"] = output.Output } };
             }

@@ -112,9 +112,8 @@ namespace QuabeNix.ZALVOTOInventory
 				timeoutException.Data["ActiveThreads"] = ActiveScans.Count;
 				timeoutException.Data["MaxThreads"] = MaxActiveScanThreads;
 				timeoutException.Data["PendingThreads"] = PendingScanThreads.Count;
-				RunningScanBase garbage;
 				// Removed before the abort so the scan no longer counts toward the thread limit.
-				ActiveScans.TryRemove(item, out garbage);
+				ActiveScans.TryRemove(item, out _);
 				item.HardAbort(timeoutException);
 			}
 
@@ -123,8 +122,7 @@ namespace QuabeNix.ZALVOTOInventory
 				var finished = ActiveScans.Values.Where(item => !item.IsAlive).ToList();
 				foreach (var item in finished)
 				{
-					RunningScanBase garbage;
-					ActiveScans.TryRemove(item, out garbage);
+					ActiveScans.TryRemove(item, out _);
 				}
 
 				var finishedTasks = finished.OfType<RunningScan>().Where(item => updateScanTasks.ContainsKey(item)).Select(item => updateScanTasks[item]).AsList();
@@ -272,9 +270,7 @@ namespace QuabeNix.ZALVOTOInventory
 				ComputerScanServer.Current.Save(scan);
 			}
 
-			var cst = new RunningScan(scan,computer, scanProfile, credentials, credentialException);
-
-			Enqueue(cst);
+			Enqueue(new RunningScan(scan,computer, scanProfile, credentials, credentialException));
 		}
 
 		/// <summary>
@@ -304,8 +300,7 @@ namespace QuabeNix.ZALVOTOInventory
 
 			if (result != null)
 			{
-				DateTime temp;
-				PendingScanThreads.TryRemove(result, out temp);
+				PendingScanThreads.TryRemove(result, out _);
 			}
 
 			return result != null;

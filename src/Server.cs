@@ -35,7 +35,7 @@ namespace QuabeNix.ZALVOTOInventory
                     Log.Current.Debug($"Aborting unfinished scan {scan.Id}");
                     // Each scan gets its own transaction, committed only after both calls return;
                     // if one throws, disposing it leaves it uncommitted.
-                    using (var connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+                    using (var connection = DatabaseManager.Current.Connect())
                     using (var transaction = connection.BeginTransaction())
                     {
                         // Log the scan error to the errorlog
@@ -70,7 +70,7 @@ namespace QuabeNix.ZALVOTOInventory
         /// </summary>
         void TestCollectionMembership()
         {
-            using (var connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+            using (var connection = DatabaseManager.Current.Connect())
             {
                 var collections = CollectionDataManager.Current.OpenAll().OrderBy(item => item.Path).ToArray();
 
@@ -184,7 +184,7 @@ namespace QuabeNix.ZALVOTOInventory
             // A separate Server instance is used only to prepare the database.
             new Server().InitializeDatabase();
 
-            using (var connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+            using (var connection = DatabaseManager.Current.Connect())
             {
                 Console.WriteLine("Cleaning memberships");
                 connection.Execute(@"update collectioncomputers set ismember = 0, timestamp = 0 where ismember != 0 or timestamp != 0");
@@ -217,7 +217,7 @@ namespace QuabeNix.ZALVOTOInventory
                 elapsedCollections[item.Id] = time.Elapsed;
             }
 
-            using (var connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+            using (var connection = DatabaseManager.Current.Connect())
             {
                 var members = connection.QueryInt("select count(*) from CollectionComputers where IsMember");
                 var excludes = connection.QueryInt("select count(*) from CollectionComputers where not IsMember");
